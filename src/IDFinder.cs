@@ -120,9 +120,8 @@ namespace IDFinder
                 }
 
                 // sSymbolicName goes into the pattern unescaped, so regex metacharacters in it
-                // change what matches. The define form needs a trailing "\n", so a define on the
-                // last line without a newline is not found.
-                Regex reHeader = new Regex(@"(#define)[^\S\n]+(" + sSymbolicName + @")[^\S\n]+(.*?)(\n)", RegexOptions.Compiled);
+                // change what matches.
+                Regex reHeader = new Regex(@"(#define)[^\S\n]+(" + sSymbolicName + @")[^\S\n]+(.*?)(\n|$)", RegexOptions.Compiled);
 				Regex reCif = new Regex(@"(" + sSymbolicName + @")(\s*?)=(\s*?)(.*?)(;|\n)", RegexOptions.Compiled);
 				
                 Match m;
@@ -213,9 +212,7 @@ namespace IDFinder
             {
                 if (sWithoutComment.Contains(@"/*"))
                 {
-                    // The character class excludes every '*', '/', '(' and ')', so a block comment
-                    // holding any of them is not removed.
-                    reCq1 = new Regex(cBeginLComment + @"([^(" + cEndLComment + @")]*?)" + cEndLComment, RegexOptions.Compiled);
+                    reCq1 = new Regex(cBeginLComment + @"([\s\S]*?)" + cEndLComment, RegexOptions.Compiled);
                     sWithoutComment = reCq1.Replace(sWithoutComment, "");
                 }
 
