@@ -106,7 +106,7 @@ namespace IDFinder
 		public string GetSymbolValue(string sFilePath, string sSymbolicName)
 		{
 			string sValue = "";
-			if (File.Exists(sFilePath))
+			if (File.Exists(sFilePath) && sSymbolicName != "")
 			{
 				string sContent = File.ReadAllText(sFilePath);
 
@@ -122,7 +122,7 @@ namespace IDFinder
                 // sSymbolicName goes into the pattern unescaped, so regex metacharacters in it
                 // change what matches.
                 Regex reHeader = new Regex(@"(#define)[^\S\n]+(" + sSymbolicName + @")[^\S\n]+(.*?)(\n|$)", RegexOptions.Compiled);
-				Regex reCif = new Regex(@"(" + sSymbolicName + @")(\s*?)=(\s*?)(.*?)(;|\n)", RegexOptions.Compiled);
+				Regex reCif = new Regex(@"((?<!\w)" + sSymbolicName + @")(\s*?)=(\s*?)(.*?)(;|\n)", RegexOptions.Compiled);
 				
                 Match m;
 
@@ -345,8 +345,6 @@ namespace IDFinder
 					{ 
 						return res; 
 					}
-					// This also runs when appletIDVal is "". GetSymbolValue then builds a pattern
-					// with an empty name.
 					string val = GetSymbolValue(file, appletIDVal);
 					if (GetNumericValue(val, out res))
 					{

@@ -27,7 +27,7 @@ namespace IDFinder
 		{
 			string header = Write("ids.h",
 				"/* Old id (before 2.0):\n#define CLSID_APP 0x01000001\n*/\n#define CLSID_APP 0x01000002\n" +
-				"WINS = 1;\n#define WINS 2\nASSIGNED = 3;\nUNENDED = 4\n#define LASTV 9");
+				"WINS = 1;\n#define WINS 2\nMY_ASSIGNED = 5;\nASSIGNED = 3;\nUNENDED = 4\n#define LASTV 9");
 
 			Assert.Equal("0x01000002", _finder.GetSymbolValue(header, "CLSID_APP"));
 			Assert.Equal("2", _finder.GetSymbolValue(header, "WINS"));
@@ -56,6 +56,8 @@ namespace IDFinder
 
 			Assert.Equal(0x01000003u, _finder.GetStartupClassID(new ArrayList { bid, cif }, _dir, new ArrayList()));
 			Assert.Equal(2u, _finder.GetStartupClassID(new ArrayList { bid }, _dir, new ArrayList()));
+			string noComma = Write("nocomma.cif", "x = 5;\n{ appletid = 7 }\n");
+			Assert.Equal(0u, _finder.GetStartupClassID(new ArrayList { noComma }, _dir, new ArrayList()));
 		}
 
 		[Fact]
