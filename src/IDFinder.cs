@@ -171,7 +171,7 @@ namespace IDFinder
 
             string beginComment = @"--";
             string beginLComment = @"--\[";
-            string endLCommnet = @"\]";
+            string endLComment = @"\]";
             string cBeginComment = @"//";
             string cBeginLComment = @"/\*";
             string cEndLComment = @"\*/";
@@ -189,7 +189,7 @@ namespace IDFinder
                 {
                     // Block comments are removed before line comments. The other way round, a "--"
                     // inside a block would swallow the rest of its line and leave a stray "]".
-                    reCq = new Regex(beginLComment + @"([^" + endLCommnet + @"]*?)" + endLCommnet, RegexOptions.Compiled);
+                    reCq = new Regex(beginLComment + @"([^" + endLComment + @"]*?)" + endLComment, RegexOptions.Compiled);
                     sWithoutComment = reCq.Replace(sWithoutComment, "");
                 }
 
@@ -491,10 +491,10 @@ namespace IDFinder
 										includeFiles.Add(sDir + @"\" + s1);
 										break;
 									}
-									string allombinations = sProjectDir + sDir + @"\" + s1;
-									if (File.Exists(allombinations))//if s1 is in the project directory, plus the currently iterated include directory, plus the file...
+									string allCombinations = sProjectDir + sDir + @"\" + s1;
+									if (File.Exists(allCombinations))//if s1 is in the project directory, plus the currently iterated include directory, plus the file...
 									{
-										includeFiles.Add(allombinations);
+										includeFiles.Add(allCombinations);
 										break;
 									}
 								}
