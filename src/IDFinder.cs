@@ -316,7 +316,7 @@ namespace IDFinder
 		{
 			uint res = 0;
             string appletIDVal = "";
-            bool FindMoreSpecificBid = false;
+            bool cifFound = false;
 			foreach (object fileEntry in files)
 			{
 				string file = fileEntry.ToString();
@@ -365,7 +365,7 @@ namespace IDFinder
 					}
                     // Leaves the loop even when resolution failed, so a .cif that fails gives 0
                     // and the .bid search is skipped.
-                    FindMoreSpecificBid = true;
+                    cifFound = true;
                     break;
 				}
 			}
@@ -373,7 +373,7 @@ namespace IDFinder
 
 			//It looks like Startup.cif does not exist... or it is broken.
 			//Find the classID #define in any .bid...
-            if (FindMoreSpecificBid==false)
+            if (cifFound==false)
 			{
 				foreach (string file in files)
 				{
@@ -448,24 +448,24 @@ namespace IDFinder
 					{
 						for (int k = 0; k < matches.Count; k++)//Iterate through all of the include files...
 						{
-							string s1 = matches[k].Value;
+							string sIncludeFile = matches[k].Value;
 
 							Regex reInclude = new Regex(@"include(\s*?)["+quote+"<]", RegexOptions.Compiled);
 							Regex reFile = new Regex(@"["+quote+">]", RegexOptions.Compiled);
-							s1 = reInclude.Replace(s1, "");
-							s1 = reFile.Replace(s1, "");
+							sIncludeFile = reInclude.Replace(sIncludeFile, "");
+							sIncludeFile = reFile.Replace(sIncludeFile, "");
 
 							// This changes the local parameter, and every path built from it
 							// relies on the trailing backslash.
 							if (!sProjectDir.EndsWith("\\")) sProjectDir += "\\";
 												
-							if(File.Exists(s1)) //then s1 contains an absolute path...
+							if(File.Exists(sIncludeFile)) //then sIncludeFile contains an absolute path...
 							{
-								includeFiles.Add(s1.Trim());
+								includeFiles.Add(sIncludeFile.Trim());
 							}
-							else if (File.Exists(sProjectDir + s1)) //s1 does not contain an absolute path, but they typically are in the project dir
+							else if (File.Exists(sProjectDir + sIncludeFile)) //sIncludeFile does not contain an absolute path, but they typically are in the project dir
 							{
-								includeFiles.Add(sProjectDir + s1);
+								includeFiles.Add(sProjectDir + sIncludeFile);
 							}
 							else
 							{
@@ -486,13 +486,13 @@ namespace IDFinder
 									{
 										sDir = sDir.Substring(0, sDir.Length-1);
 									}
-									if (File.Exists(sDir + @"\" + s1))//if s1 is in the combination of the currently iterated directory, plus the file...
+									if (File.Exists(sDir + @"\" + sIncludeFile))//if sIncludeFile is in the combination of the currently iterated directory, plus the file...
 									{
-										includeFiles.Add(sDir + @"\" + s1);
+										includeFiles.Add(sDir + @"\" + sIncludeFile);
 										break;
 									}
-									string allCombinations = sProjectDir + sDir + @"\" + s1;
-									if (File.Exists(allCombinations))//if s1 is in the project directory, plus the currently iterated include directory, plus the file...
+									string allCombinations = sProjectDir + sDir + @"\" + sIncludeFile;
+									if (File.Exists(allCombinations))//if sIncludeFile is in the project directory, plus the currently iterated include directory, plus the file...
 									{
 										includeFiles.Add(allCombinations);
 										break;

@@ -17,11 +17,11 @@ namespace IDFinder
 				return -1;
 			}
 
-			string sBuildDir = args[0];
+			string sFilePath = args[0];
 			string sSymbolName = args[1];
 			
 			IDFinder idf = new IDFinder();
-			ArrayList arrs = idf.GetSymbolsInCifFile(sBuildDir, sSymbolName);
+			ArrayList arrs = idf.GetSymbolsInCifFile(sFilePath, sSymbolName);
 			foreach (object s in arrs)
 			{
 				Console.WriteLine(s.ToString());
