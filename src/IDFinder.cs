@@ -58,7 +58,6 @@ namespace IDFinder
 								}
                                 
 
-								iVal = 0;
 								if (GetNumericValue(line, out iVal))
 								{
 									vals.Add(line);
@@ -273,7 +272,6 @@ namespace IDFinder
 		public uint GetClassID(ArrayList files, string sProjectDir, ArrayList includeDirectories, string sAppletIDSymbol)
 		{
 			uint res = 0;
-			string symbolicName = sAppletIDSymbol;
 			
 			if (GetNumericValue(sAppletIDSymbol, out res))
 			{
@@ -282,19 +280,19 @@ namespace IDFinder
 
 			for (int i = 0; i < files.Count; i++)
 			{
-				string val = GetSymbolValue(files[i].ToString(), symbolicName);
+				string val = GetSymbolValue(files[i].ToString(), sAppletIDSymbol);
 				if (GetNumericValue(val, out res))
 				{
 					return res;
 				}
 				else
 				{
-					if (symbolicName != "")
+					if (sAppletIDSymbol != "")
 					{
 						ArrayList includeFiles = GetIncludeFiles(files[i].ToString(), sProjectDir, includeDirectories);
 						for (int j = 0; j < includeFiles.Count; j++)
 						{
-							val = GetSymbolValue(includeFiles[j].ToString(), symbolicName);
+							val = GetSymbolValue(includeFiles[j].ToString(), sAppletIDSymbol);
 							if (GetNumericValue(val, out res))
 							{
 								return res;
